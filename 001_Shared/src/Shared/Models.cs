@@ -1,0 +1,6 @@
+namespace ObtaLia.Shared;
+
+public static class BuildVersion
+{
+    public const string Current = "4.7.10";
+}
