@@ -22,3 +22,16 @@ public sealed class CustomerDiagnosticResult
 
     public List<DiagnosticMetric> Metrics { get; set; } = [];
 }
+
+public sealed class DiagnosticMetric
+{
+    public string Key { get; set; } = string.Empty;
+
+    public string Label { get; set; } = string.Empty;
+
+    public string Value { get; set; } = string.Empty;
+
+    public string Status { get; set; } = "INFO";
+
+    public string Message { get; set; } = string.Empty;
+}

@@ -33,6 +33,7 @@ public sealed class ClientConfig
     public double CpuCriticalC { get; set; } = 90;
     public double GpuWarningC { get; set; } = 82;
     public double GpuCriticalC { get; set; } = 92;
+    public string[] PingTargets { get; set; } = ["1.1.1.1", "8.8.8.8"];
 
     public bool LicenseEnabled { get; set; }
     public DateTimeOffset? LicenseExpiresUtc { get; set; }

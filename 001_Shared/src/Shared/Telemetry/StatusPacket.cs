@@ -46,3 +46,14 @@ public sealed class NotificationReadRequest
 {
     public DateTimeOffset ReadUtc { get; set; } = DateTimeOffset.UtcNow;
 }
+
+/// <summary>
+/// Server → Agent bekleyen komut ("visibility" veya "notification").
+/// </summary>
+public sealed class ClientCommand
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public string Type { get; set; } = string.Empty;
+    public VisibilityCommandRequest? Visibility { get; set; }
+    public CustomerNotificationPayload? Notification { get; set; }
+}

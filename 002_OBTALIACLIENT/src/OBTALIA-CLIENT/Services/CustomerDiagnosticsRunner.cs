@@ -126,7 +126,7 @@ public sealed class CustomerDiagnosticsRunner
         }
 
         var diskRisk = packet.PhysicalDisks.Any(d => !d.IsVirtual &&
-            (d.HealthStatus.Contains("KRIT", StringComparison.OrdinalIgnoreCase)
+            (d.HealthStatus.Contains("KRİT", StringComparison.OrdinalIgnoreCase)
              || d.HealthStatus.Contains("UYARI", StringComparison.OrdinalIgnoreCase)
              || (d.ReadErrorsUncorrected ?? 0) > 0
              || (d.WriteErrorsUncorrected ?? 0) > 0));
@@ -184,7 +184,7 @@ public sealed class CustomerDiagnosticsRunner
         var score = 100;
 
         progress?.Report("Ping, jitter ve paket kaybı ölçülüyor…");
-        var targets = new[] { "1.1.1.1", "8.8.8.8" };
+        var targets = _config.PingTargets;
         var pingValues = new List<double>();
         var totalAttempts = 0;
         var successfulAttempts = 0;
