@@ -10,7 +10,7 @@ namespace ObtaLia.Client;
 /// </summary>
 public sealed class ServerClient
 {
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private static readonly HttpClient Http = new();
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     public string LastError { get; private set; } = string.Empty;
