@@ -152,16 +152,20 @@ public sealed class EngineTests
     }
 
     [Fact]
-    public async Task QuickPcTestFlagsADiskThatTheDiskDoctorCallsCritical()
+    public async Task QuickPcTestFlagsADiskThatTheDiskDoctorCallsCriticalOrWarning()
     {
         using var client = new TestClient("http://127.0.0.1:1");
-        var packet = new TelemetryPacket { PhysicalDisks = [new PhysicalDiskHealthSnapshot { HealthStatus = "KRİTİK" }] };
-        var runner = new CustomerDiagnosticsRunner(client.Config, new HardwareReader(), new ServerClient(), client.Storage, client.Window.GetUiState, () => packet);
+        // DiskHealthReader writes KRİTİK for an unhealthy disk and DİKKAT for a warning (or a Win32 "Pred Fail").
+        foreach (var status in new[] { "KRİTİK", "DİKKAT" })
+        {
+            var packet = new TelemetryPacket { PhysicalDisks = [new PhysicalDiskHealthSnapshot { HealthStatus = status }] };
+            var runner = new CustomerDiagnosticsRunner(client.Config, new HardwareReader(), new ServerClient(), client.Storage, client.Window.GetUiState, () => packet);
 
-        var result = (await runner.RunAsync("quick_pc", new Progress<string>(), CancellationToken.None)).Result;
+            var result = (await runner.RunAsync("quick_pc", new Progress<string>(), CancellationToken.None)).Result;
 
-        var disk = result.Metrics.Single(x => x.Key == "disk_health");
-        Assert.Equal(("DİKKAT GEREKİYOR", "BAD"), (disk.Value, disk.Status));
+            var disk = result.Metrics.Single(x => x.Key == "disk_health");
+            Assert.Equal(("DİKKAT GEREKİYOR", "BAD"), (disk.Value, disk.Status));
+        }
     }
 
     [Fact]

@@ -127,7 +127,7 @@ public sealed class CustomerDiagnosticsRunner
 
         var diskRisk = packet.PhysicalDisks.Any(d => !d.IsVirtual &&
             (d.HealthStatus.Contains("KRİT", StringComparison.OrdinalIgnoreCase)
-             || d.HealthStatus.Contains("UYARI", StringComparison.OrdinalIgnoreCase)
+             || d.HealthStatus.Contains("DİKKAT", StringComparison.OrdinalIgnoreCase)
              || (d.ReadErrorsUncorrected ?? 0) > 0
              || (d.WriteErrorsUncorrected ?? 0) > 0));
         metrics.Add(new DiagnosticMetric
