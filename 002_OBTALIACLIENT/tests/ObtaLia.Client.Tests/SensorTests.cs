@@ -35,6 +35,9 @@ public sealed class HardwareReaderTests
         hwmon.Write("hwmon0", "name", "coretemp");
         hwmon.Write("hwmon0", "temp1_input", "95000");
         hwmon.Write("hwmon0", "temp1_label", "Package id 0");
+        // LibreHardwareMonitor also lists an Intel core's distance to TjMax as a CPU temperature; it is not one.
+        hwmon.Write("hwmon0", "temp2_input", "5000");
+        hwmon.Write("hwmon0", "temp2_label", "CPU Core #1 Distance to TjMax");
         using var reader = new HardwareReader();
 
         TelemetryPacketSummary Read(double warning, double critical)
@@ -46,6 +49,10 @@ public sealed class HardwareReaderTests
         Assert.Equal(new TelemetryPacketSummary(95, 65, "BAKIM ÖNERİLİR", "KRITIK"), Read(80, 90));
         Assert.Equal(new TelemetryPacketSummary(95, 85, "İYİ", "DIKKAT"), Read(90, 100));
         Assert.Equal(new TelemetryPacketSummary(95, 100, "MÜKEMMEL", "NORMAL"), Read(100, 110));
+
+        hwmon.Write("hwmon0", "temp1_input", "35000");
+        hwmon.Write("hwmon0", "temp2_input", "65000");
+        Assert.Equal(new TelemetryPacketSummary(35, 100, "MÜKEMMEL", "NORMAL"), Read(60, 90));
     }
 
     private sealed record TelemetryPacketSummary(double? CpuTemperatureC, int Score, string Label, string Status);
