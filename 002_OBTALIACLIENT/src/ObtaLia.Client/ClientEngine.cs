@@ -208,6 +208,7 @@ public sealed class ClientEngine : IDisposable
     private async Task UploadAsync(CancellationToken cancellationToken)
     {
         var packet = _latest ?? _hardware.Read(_config.DeviceId, _config, _getUiState(), false);
+        packet.DeviceId = _config.DeviceId;
         if (!await _server.SendTelemetryAsync(_config, packet, cancellationToken))
         {
             _storage.Log("Telemetri gönderilemedi: " + _server.LastError);
@@ -217,6 +218,7 @@ public sealed class ClientEngine : IDisposable
         _hardware.StartNewUsagePeriod();
         foreach (var result in _storage.LoadQueuedDiagnostics())
         {
+            result.DeviceId = _config.DeviceId;
             if (!await _server.SendDiagnosticAsync(_config, result, cancellationToken))
             {
                 _storage.Log("Bekleyen test sonucu gönderilemedi: " + _server.LastError);

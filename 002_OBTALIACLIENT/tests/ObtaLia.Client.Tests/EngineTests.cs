@@ -196,8 +196,20 @@ public sealed class EngineTests
     public async Task ResultIsQueuedWhileServerIsDownAndSentLater()
     {
         await using var server = await ServerHost.StartAsync();
-        using var client = new TestClient(server.Url);
-        await client.StartRegisteredAsync();
+        using var client = new TestClient("http://127.0.0.1:1");
+        client.Config.SampleSeconds = 60;
+        TelemetryPacket? sample = null;
+        client.Engine.TelemetryUpdated += packet => sample = packet;
+
+        // Before the first registration the result and the first sample have no device id; they are sent with it.
+        var early = (await client.Engine.RunCustomerDiagnosticAsync("game_internet", new Progress<string>(), CancellationToken.None)).Result;
+        client.Engine.Start();
+        await Wait.UntilAsync(() => sample is not null);
+        client.Config.ServerUrl = server.Url;
+        await Wait.UntilAsync(() => client.Storage.LoadQueuedDiagnostics().Count == 0);
+        var device = server.Device(client.Config.DeviceId);
+        Assert.Equal(client.Config.DeviceId, device.Diagnostics.Single(x => x.Id == early.Id).DeviceId);
+        Assert.Equal(client.Config.DeviceId, device.Telemetry[0].DeviceId);
         client.Engine.Dispose();
 
         client.Config.ServerUrl = "http://127.0.0.1:1";
@@ -208,7 +220,7 @@ public sealed class EngineTests
         client.Config.ServerUrl = server.Url;
         restarted.Start();
         await Wait.UntilAsync(() => client.Storage.LoadQueuedDiagnostics().Count == 0);
-        Assert.Contains(server.Device(client.Config.DeviceId).Diagnostics, x => x.Id == result.Id);
+        Assert.Contains(device.Diagnostics, x => x.Id == result.Id);
     }
 
     [Fact]
