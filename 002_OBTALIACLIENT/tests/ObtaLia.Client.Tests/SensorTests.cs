@@ -91,6 +91,16 @@ public sealed class AdvancedHardwareReaderTests
         var off = reader.Read(config, 60, forceRefresh: true);
         Assert.Equal("KAPALI", off.Status);
         Assert.Null(off.PumpRpm);
+
+        // As the engine samples: the panel's CPU temperature reaches the pump-stop check.
+        hwmon.Write("hwmon1", "name", "coretemp");
+        hwmon.Write("hwmon1", "temp1_input", "95000");
+        using var hardware = new HardwareReader();
+        hardware.Read("pc", new ClientConfig(), new UiRuntimeState(), true);
+        hwmon.Write("hwmon0", "fan2_input", "100");
+        var stopped = hardware.Read("pc", new ClientConfig(), new UiRuntimeState(), true);
+        Assert.True(stopped.CoolingAlert);
+        Assert.Equal("Pompa devri 100 RPM ve CPU 95°C. Pompa durması şüphesi.", stopped.CoolingAlertMessage);
     }
 }
 
