@@ -49,13 +49,13 @@ public sealed class CustomerDiagnosticsRunner
         };
 
         result.DeviceId = _config.DeviceId;
-        var emailSent = false;
+        var sentToServer = false;
         if (!string.IsNullOrWhiteSpace(_config.DeviceId) && !string.IsNullOrWhiteSpace(_config.DeviceToken))
         {
-            emailSent = await _server.SendDiagnosticAsync(_config, result, cancellationToken);
+            sentToServer = await _server.SendDiagnosticAsync(_config, result, cancellationToken);
         }
 
-        if (!emailSent)
+        if (!sentToServer)
         {
             await _storage.QueueDiagnosticAsync(result, cancellationToken);
         }
