@@ -51,7 +51,7 @@ public partial class MainWindow : Window
         ServerText.Text = "SİSTEM PASİF";
         ServerText.Foreground = Brushes.Orange;
         RefreshCustomerText();
-        VersionText.Text = "V4.7.10 • Güncelleme kontrol ediliyor";
+        VersionText.Text = $"V{BuildVersion.Current} • Güncelleme kontrol ediliyor";
         RefreshNotificationUi();
         ApplyLicenseState(ClientLicenseState.FromConfig(_config));
 
