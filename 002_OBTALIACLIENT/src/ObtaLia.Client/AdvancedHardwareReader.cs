@@ -346,7 +346,7 @@ internal sealed class AdvancedHardwareReader : IDisposable
         public void VisitHardware(IHardware hardware)
         {
             hardware.Update();
-            foreach (IHardware subHardware in hardware.SubHardware)
+            foreach (var subHardware in hardware.SubHardware)
             {
                 subHardware.Accept(this);
             }
